@@ -292,20 +292,17 @@ namespace GelCastle
 	    // Created lazily because a GraphicsDevice is only available at draw time.
 	    if (vertDecl == null)
 	    {
-		vertDecl = new VertexDeclaration(device, VertexPositionColor.VertexElements);
+		vertDecl = VertexPositionColor.VertexDeclaration;
 	    }
-
-	    device.VertexDeclaration = vertDecl;
 
 	    for (int i = 0; i < mPointMasses.Count; ++i)
 	    {
 		mVerts[i].Position = VectorTools.vec3FromVec2(mPointMasses[i].Position);
 	    }
 
-	    effect.Begin();
 	    foreach (EffectPass pass in effect.CurrentTechnique.Passes)
 	    {
-		pass.Begin();
+		pass.Apply();
 
 		device.DrawUserIndexedPrimitives<VertexPositionColor>(
 		    PrimitiveType.TriangleList,
@@ -316,9 +313,7 @@ namespace GelCastle
 		    0,  // offset of indices
 		    2); // number of primitives
 
-		pass.End();
 	    }
-	    effect.End();
 	}
 
 	/// <summary>

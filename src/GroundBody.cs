@@ -17,12 +17,12 @@ namespace GelCastle
             this.scale = scale;
             
             body = new Body(w, shape, massPerPoint, position, angle, scale, false);
-            // Indices run 0..n-1 in point-mass order, so the strip follows the body's point order.
+            // Indices zigzag across the outline (0, 1, n-1, 2, n-2, ...), so the strip fills it.
             mIndices = new short[body.PointMassCount];
             mVerts = new VertexPositionColor[body.PointMassCount];
             for (int i = 0; i < body.PointMassCount; i++)
             {
-                mIndices[i] = (short)i;
+                mIndices[i] = (short)(i % 2 == 1 ? (i + 1) / 2 : (body.PointMassCount - i / 2) % body.PointMassCount);
                 mVerts[i].Color = Color.Gray;
             }
 
@@ -34,10 +34,8 @@ namespace GelCastle
         {
             if (mDecl == null)
             {
-                mDecl = new VertexDeclaration(device, VertexPositionColor.VertexElements);
+                mDecl = VertexPositionColor.VertexDeclaration;
             }
-
-            device.VertexDeclaration = mDecl;
 
             for (int i = 0; i < body.PointMassCount; i++)
             {
@@ -46,17 +44,14 @@ namespace GelCastle
                 mVerts[i].Position = VectorTools.vec3FromVec2(body.getPointMass(i).Position);
             }
 
-            effect.Begin();
             foreach (EffectPass pass in effect.CurrentTechnique.Passes)
             {
-                pass.Begin();
+                pass.Apply();
                 // A strip of n vertices yields n-2 triangles, so 4 points draw 2 triangles.
                 device.DrawUserIndexedPrimitives(PrimitiveType.TriangleStrip,
                                                  mVerts, 0, mVerts.Length,
                                                  mIndices, 0, mIndices.Length - 2);
-                pass.End();
             }
-            effect.End();
         }
 
         public void drawExpr(SpriteBatch sBatch, float zoom)
