@@ -17,8 +17,8 @@ namespace GelCastle
     class Game1 : Game
     {
         const float maxMass = 2.0f;
-        const float edgeK = 600.0f;
-        const float edgeDamp = 20.0f;
+        const float edgeK = 1000.0f;
+        const float edgeDamp = 40.0f;
         const int substeps = 10;
         const int feedFrames = 30;
 

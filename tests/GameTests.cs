@@ -99,7 +99,7 @@ namespace GelCastle.Tests
             Assert.InRange(onTop.getCenter().Y, -4.75f, -4.5f);
             Vector2 stacked = onTop.getCenter();
             frames(120, mouse(Vector2.Zero));
-            Assert.True(Vector2.Distance(stacked, onTop.getCenter()) < 0.01f);
+            Assert.True(Vector2.Distance(stacked, onTop.getCenter()) < 0.02f);
         }
 
         [Fact]

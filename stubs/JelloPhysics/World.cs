@@ -73,45 +73,38 @@ namespace JelloPhysics
         }
 
         /// <summary>
-        /// Moves each point of a that lies inside b out through b's nearest edge (those facing a first)
-        /// and takes away its speed into that edge; the point and the edge move in inverse proportion
-        /// to their masses.
+        /// Moves each point of a that lies inside b out through b's nearest edge and takes away its
+        /// speed into that edge; the point and the edge move in inverse proportion to their masses.
         /// </summary>
         private void pushOut(Body a, Body b)
         {
+            float areaA = area(a), areaB = area(b);
             int count = b.PointMassCount;
-            float area = 0;
-            for (int j = 0; j < count; j++)
-            {
-                Vector2 c1 = b.getPointMass(j).Position, c2 = b.getPointMass((j + 1) % count).Position;
-                area += c1.X * c2.Y - c2.X * c1.Y;
-            }
-
-            Vector2 toA = a.DerivedPosition - b.DerivedPosition;
             for (int i = 0; i < a.PointMassCount; i++)
             {
                 PointMass p = a.getPointMass(i), e1 = null, e2 = null;
+                // The way the point itself faces out of a, between its two edges.
+                Vector2 pointNormal = outward(a, i - 1, areaA) + outward(a, i, areaA);
                 Vector2 normal = Vector2.Zero;
                 float t = 0, depth = 0, best = float.MaxValue;
                 bool inside = true;
                 for (int j = 0; j < count && inside; j++)
                 {
                     PointMass c1 = b.getPointMass(j), c2 = b.getPointMass((j + 1) % count);
-                    Vector2 edge = c2.Position - c1.Position;
-                    Vector2 outward = Vector2.Normalize(area > 0 ? new Vector2(edge.Y, -edge.X) : new Vector2(-edge.Y, edge.X));
-                    float d = Vector2.Dot(c1.Position - p.Position, outward);
-                    float along = MathHelper.Clamp(Vector2.Dot(p.Position - c1.Position, edge) / edge.LengthSquared(), 0, 1);
-                    // When two bodies' edges cross, the points leave through the sides where they meet.
-                    float score = d + (Vector2.Dot(outward, toA) > 0 ? 0 : 100);
+                    Vector2 edge = c2.Position - c1.Position, edgeNormal = outward(b, j, areaB);
+                    float d = Vector2.Dot(c1.Position - p.Position, edgeNormal);
+                    // Edges that face the point are taken first: when two bodies' edges cross, a corner
+                    // on the line of one edge leaves through the edge it meets head-on.
+                    float score = d + (Vector2.Dot(edgeNormal, pointNormal) < 0 ? 0 : 100);
                     inside = d > -0.00001f;
                     if (inside && score < best)
                     {
                         best = score;
                         depth = Math.Max(d, 0);
-                        normal = outward;
+                        normal = edgeNormal;
                         e1 = c1;
                         e2 = c2;
-                        t = along;
+                        t = MathHelper.Clamp(Vector2.Dot(p.Position - c1.Position, edge) / edge.LengthSquared(), 0, 1);
                     }
                 }
 
@@ -139,6 +132,30 @@ namespace JelloPhysics
                     e2.Velocity += change * (t * e2.InverseMass);
                 }
             }
+        }
+
+        /// <summary>
+        /// Twice the signed area of the body's polygon: positive when its points run counter-clockwise.
+        /// </summary>
+        private static float area(Body b)
+        {
+            float sum = 0;
+            for (int j = 0; j < b.PointMassCount; j++)
+            {
+                Vector2 c1 = b.getPointMass(j).Position, c2 = b.getPointMass((j + 1) % b.PointMassCount).Position;
+                sum += c1.X * c2.Y - c2.X * c1.Y;
+            }
+            return sum;
+        }
+
+        /// <summary>
+        /// The unit normal pointing out of the body from its edge that starts at point j.
+        /// </summary>
+        private static Vector2 outward(Body b, int j, float area)
+        {
+            int n = b.PointMassCount;
+            Vector2 edge = b.getPointMass((j + 1 + n) % n).Position - b.getPointMass((j + n) % n).Position;
+            return Vector2.Normalize(area > 0 ? new Vector2(edge.Y, -edge.X) : new Vector2(-edge.Y, edge.X));
         }
     }
 }
