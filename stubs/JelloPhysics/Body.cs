@@ -1,6 +1,7 @@
 // Small stand-in for the JelloPhysics soft-body library, which no registry serves.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Xna.Framework;
 
 namespace JelloPhysics
@@ -36,28 +37,12 @@ namespace JelloPhysics
 
         public Vector2 DerivedPosition
         {
-            get
-            {
-                Vector2 sum = Vector2.Zero;
-                foreach (PointMass p in mPointMasses)
-                {
-                    sum += p.Position;
-                }
-                return sum / mPointMasses.Count;
-            }
+            get { return mPointMasses.Aggregate(Vector2.Zero, (sum, p) => sum + p.Position) / mPointMasses.Count; }
         }
 
         public Vector2 DerivedVelocity
         {
-            get
-            {
-                Vector2 sum = Vector2.Zero;
-                foreach (PointMass p in mPointMasses)
-                {
-                    sum += p.Velocity;
-                }
-                return sum / mPointMasses.Count;
-            }
+            get { return mPointMasses.Aggregate(Vector2.Zero, (sum, p) => sum + p.Velocity) / mPointMasses.Count; }
         }
 
         /// <summary>
