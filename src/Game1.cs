@@ -196,7 +196,8 @@ namespace GelCastle
         }
 
         /// <summary>
-        /// Drops the held box and those attached to it; each one touching the castle is fed to it.
+        /// Drops the held box and those attached to it; each one still in play that touches the castle is
+        /// fed to it.
         /// </summary>
         void release()
         {
@@ -209,7 +210,8 @@ namespace GelCastle
             foreach (Box b in dropped)
             {
                 b.setDragged(false, false);
-                if (Enumerable.Range(0, 4).Any(i => within(castle, b.getBody().getPointMass(i).Position, castle.getSize() + 0.2f)))
+                if (!b.toDelete() &&
+                    Enumerable.Range(0, 4).Any(i => within(castle, b.getBody().getPointMass(i).Position, castle.getSize() + 0.2f)))
                 {
                     // Out of the world, so that it can sink into the castle.
                     world.removeBody(b.getBody());
@@ -228,7 +230,7 @@ namespace GelCastle
         /// <summary>
         /// Merges, feeding the castle, boxes turned inside out, then removal of boxes marked for deletion.
         /// </summary>
-        internal void applyRules()
+        void applyRules()
         {
             foreach (Box b in live())
             {
@@ -258,19 +260,19 @@ namespace GelCastle
                 }
             }
 
-            foreach (Box b in boxes.Keys.Where(b => !b.stillOriented()))
+            foreach (Box b in boxes.Keys.Where(o => !o.stillOriented()))
             {
                 b.markForDeletion();
             }
 
-            foreach (Box b in boxes.Keys.Where(b => b.toDelete()).ToList())
+            foreach (Box b in boxes.Keys.Where(o => o.toDelete()).ToList())
             {
                 world.removeBody(b.getBody());
                 fx.RemoveSoundInstance(boxes[b].Uuid);
                 boxes.Remove(b);
                 if (b == held)
                 {
-                    held = null;
+                    release();
                 }
             }
         }
