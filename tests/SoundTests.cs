@@ -43,6 +43,7 @@ namespace GelCastle.Tests
             FXManager fx = effects();
             FXInstance a = fx.MakeNewInstance(), b = fx.MakeNewInstance();
             Assert.NotEqual(a.Uuid, b.Uuid);
+            Assert.True(b.Play("laugh"));
             Assert.Throws<InvalidOperationException>(() => a.Play("cheer"));
             Assert.True(fx.RemoveSoundInstance(a.Uuid));
             Assert.Throws<InvalidOperationException>(() => fx.RemoveSoundInstance(a.Uuid));
