@@ -29,14 +29,14 @@ namespace GelCastle
         // contentEye, tickleEye, scaredEye, contentMouth, tickleMouth, scaredMouth
         Texture2D[] faces;
 
-        internal World world;
+        World world;
         internal GroundBody ground;
         internal Box castle;
         float castleBuilt = 1.0f;
         internal Dictionary<Box, FXInstance> boxes = new Dictionary<Box, FXInstance>();
-        internal Dictionary<Box, int> feeding = new Dictionary<Box, int>();
+        Dictionary<Box, int> feeding = new Dictionary<Box, int>();
         internal Box held;
-        internal bool paused;
+        bool paused;
         internal GameTime clock = new GameTime();
         Random rand = new Random();
         MouseState lastMouse;
