@@ -84,6 +84,7 @@ namespace GelCastle.Tests
             Assert.False(m.Resume("music"));
             Assert.True(music.RemoveSoundInstance(m.Uuid));
             Assert.Throws<InvalidOperationException>(() => music.RemoveSoundInstance(m.Uuid));
+            Assert.True(music.StopAll());
             Assert.NotSame(m, music.MakeNewInstance());
         }
     }

@@ -57,8 +57,11 @@ namespace GelCastle.Sound
 	// stop all music
 	public override bool StopAll ()
 	{
-	    // Throws NullReferenceException if called before MakeNewInstance or after removal.
-	    instance.StopAll();
+	    // Nothing to stop before MakeNewInstance or after removal.
+	    if (instance != null)
+	    {
+		instance.StopAll();
+	    }
 	    return true;
 	}
     }
