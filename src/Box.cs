@@ -626,7 +626,7 @@ namespace GelCastle
 
 	    Vector2 toDest = (new Vector2(0, -7.6f) - scaleInitPos) / factor;
 	    scale *= (1.0f - 1.0f / factor);
-	    body.setPositionAngle(getCenter() + toDest, angle, new Vector2(scale, scale));
+	    body.setPositionAngle(getCenter() + toDest, body.DerivedAngle, new Vector2(scale, scale));
 
 	}
 
@@ -637,7 +637,7 @@ namespace GelCastle
 	    // Growth slows as the box gets bigger; at scale 1, growth 4 adds 0.5.
 	    scale += growthPerPoint / (1.0f + scale*scale);
 	    // Keeps the bottom edge at y -7.6 by placing the centre one scale above it.
-	    body.setPositionAngle(new Vector2(0, -7.6f + scale), angle, new Vector2(scale, scale));
+	    body.setPositionAngle(new Vector2(0, -7.6f + scale), body.DerivedAngle, new Vector2(scale, scale));
 	}
     }
 }
