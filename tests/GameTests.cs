@@ -77,6 +77,7 @@ namespace GelCastle.Tests
             Color[] frame = game.frame();
             Assert.Equal(Color.Gray, pixel(frame, new Vector2(-8, -9)));
             Assert.Equal(Color.Gray, pixel(frame, new Vector2(8, -10.5f)));
+            Assert.Equal(Color.Gray, pixel(frame, new Vector2(0, -10.8f)));
             Assert.Equal(contentEye, pixel(frame, new Vector2(2, -9.3f)));
             Assert.Equal(Color.Red, pixel(frame, new Vector2(0.7f, -7)));
             Assert.True(game.musicInstance.IsPlaying("music"));
