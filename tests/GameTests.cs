@@ -132,12 +132,12 @@ namespace GelCastle.Tests
             frames(1, mouse(held.getCenter(), left: true));
             frames(1, mouse(other.getCenter(), left: true, right: true));
             Assert.Equal(new[] { other }, held.getBoxesFromAttached());
-            Assert.Equal(Color.White, pixel(game.frame(), other.getCenter() + new Vector2(0.7f, 0.7f)));
+            Assert.Equal(Color.White, pixel(game.frame(), other.getCenter() + new Vector2(0.5f, 0.5f)));
             frames(120, mouse(new Vector2(-6, 0), left: true));
             Assert.True(other.getCenter().Y > -4);
             frames(1, mouse(other.getCenter(), left: true, right: true));
             Assert.Empty(held.getBoxesFromAttached());
-            Assert.Equal(other.getColor(), pixel(game.frame(), other.getCenter() + new Vector2(0.7f, 0.7f)));
+            Assert.Equal(other.getColor(), pixel(game.frame(), other.getCenter() + new Vector2(0.5f, 0.5f)));
             frames(1, mouse(other.getCenter(), left: true));
             frames(1, mouse(other.getCenter(), left: true, right: true));
             frames(1, mouse(Vector2.Zero));
