@@ -181,13 +181,13 @@ namespace GelCastle
 
 	public List<Box> getBoxesFromAttached ()
 	{
-	    List<Box> emptyList = new List<Box>(attached.Count);
+	    List<Box> boxes = new List<Box>(attached.Count);
 	    foreach (attachedBox i in attached)
 	    {
-		emptyList.Add(i.box);
+		boxes.Add(i.box);
 	    }
 
-	    return emptyList;
+	    return boxes;
 	}
 
 	public bool beenDragged ()
@@ -334,9 +334,8 @@ namespace GelCastle
 	    hasBeenDragged = true;
 	    beingDragged = state;
 
-	    TimeSpan gttsp = gt.TotalGameTime;
 	    // Laughs at most once every 1500 ms of game time.
-	    if (playSound && gttsp.TotalMilliseconds - laughDelayCount > 1500)
+	    if (playSound && gt.TotalGameTime.TotalMilliseconds - laughDelayCount > 1500)
 	    {
 		soundInstance.Play("laugh");
 		laughDelayCount = gt.TotalGameTime.TotalMilliseconds;
@@ -405,8 +404,7 @@ namespace GelCastle
 	{
 	    Vector2 pos = getCenter();
 
-	    float d = body.getPointMass(0).Mass;
-	    PointMass p = new PointMass(d, pos);
+	    PointMass p = new PointMass(body.getPointMass(0).Mass, pos);
 	    Vector2 springForce = VectorTools.calculateSpringForce(
 		p.Position,
 		p.Velocity,
@@ -448,9 +446,9 @@ namespace GelCastle
 	{
 	    scale = newscale;
 	    Vector2 point = body.DerivedPosition;
-	    float value = body.DerivedAngle;
+	    float bodyAngle = body.DerivedAngle;
 	    w.removeBody(body);
-	    body = new FallingBody(w, shape, mMass, mEdgeK, mEdgeDamp, point, value, Vector2.One * scale);
+	    body = new FallingBody(w, shape, mMass, mEdgeK, mEdgeDamp, point, bodyAngle, Vector2.One * scale);
 	    body.addInternalSpring(0, 2, 800.0f, 30.0f);
 	    body.addInternalSpring(1, 3, 800.0f, 30.0f);
 	    // Pushes the new body toward (0, -7.6), 50 times its offset from there.
@@ -465,7 +463,7 @@ namespace GelCastle
 	    mPointMasses.Add(body.getPointMass(3));
 
 	    // Each growth step lowers saturation by 1 and brightens luminosity by 0.35 percent.
-	    HSLColor current = new HSLColor((int)mVerts[0].Color.R, (int)mVerts[0].Color.G, (int)mVerts[0].Color.B);
+	    HSLColor current = new HSLColor(mVerts[0].Color.R, mVerts[0].Color.G, mVerts[0].Color.B);
 	    HSLColor toSet = new HSLColor(current.Hue, current.Saturation - 1, current.Luminosity * 1.0035);
 
 	    for (int i = 0; i < 4; ++i)
