@@ -26,11 +26,9 @@ namespace GelCastle.Sound
 
             // Random ids can collide, and a repeat makes Add throw an ArgumentException.
             int uuid = rand.Next();
-            {
-                var result = new FXInstance(cues, uuid);
-                instances.Add(uuid, result);
-                return result;
-            }
+            var result = new FXInstance(cues, uuid);
+            instances.Add(uuid, result);
+            return result;
         }
 
         /// <summary>
